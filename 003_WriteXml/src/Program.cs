@@ -111,6 +111,15 @@ namespace WriteXml
                 XmlElement elem0 = (XmlElement)doc.SelectSingleNode(
                     @"/unattend:unattend/unattend:settings[@pass='specialize']", manager);
 
+                // An answer file without a specialize pass gets one, so the component below has a
+                // place to go.
+                if (elem0 == null)
+                {
+                    elem0 = doc.CreateElement(null, "settings", "urn:schemas-microsoft-com:unattend");
+                    elem0.SetAttribute("pass", "specialize");
+                    doc.DocumentElement.AppendChild(elem0);
+                }
+
                 XmlElement elem1 = (XmlElement)doc.SelectSingleNode(
                     @"/unattend:unattend/unattend:settings[@pass='specialize']/" +
                     @"unattend:component[@name='Microsoft-Windows-Shell-Setup']", manager);
