@@ -96,6 +96,7 @@ namespace ControlDeckStartUp
                 {
                     RegistryKey SoftwareKey;
                     SoftwareKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ControlDeck");
+                    using (SoftwareKey)
                     if ((SoftwareKey != null) && (SoftwareKey.GetValue("Path") != null))
                     {
                         Process p = new Process();
@@ -103,7 +104,7 @@ namespace ControlDeckStartUp
                         p.StartInfo.Arguments = "-RunAdministrator";
                         p.Start();
                         Thread.Sleep(2000);
-                        IntPtr targetWindow = FindWindow(string.Empty, "ControlDeckMainWindow");
+                        IntPtr targetWindow = FindWindow(null, "ControlDeckMainWindow");
                         if (targetWindow != IntPtr.Zero)
                         {
                             SetForegroundWindow(targetWindow);
