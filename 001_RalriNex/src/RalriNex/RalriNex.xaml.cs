@@ -26,7 +26,7 @@ namespace RalriNex
     /// </summary>
     public partial class RalriNexClass : UserControl
     {
-        private static int ControlNum = 4;
+        private int ControlNum = 4;
         private static bool isFastBootAvailable = false;
         private static bool isPower4GearAvailable = false;
         private static string InitFrontBar = "BrightnessControlBar";
@@ -164,7 +164,7 @@ namespace RalriNex
                     bar.Opacity = 1.0 + newIndex / 0.5;
                 else if (newIndex > BarList.Count - 1 && newIndex < BarList.Count - 0.5)
                     bar.Opacity = (ANIMATION_OPACITYBEGIN + ANIMATION_OPACITYUNIT * 0.5) * (BarList.Count - newIndex - 0.5) / 0.5;
-                else if (newIndex < 1 && newIndex > 0)
+                else if (newIndex < 1 && newIndex >= 0)
                     bar.Opacity = (1.0 - ANIMATION_OPACITYEND + ANIMATION_OPACITYUNIT) * (1.0 - newIndex) + ANIMATION_OPACITYEND - ANIMATION_OPACITYUNIT;
                 else
                     bar.Opacity = ANIMATION_OPACITYEND - newIndex * ANIMATION_OPACITYUNIT;
@@ -194,8 +194,6 @@ namespace RalriNex
                     {
 
                         IsFastBootAvailable = true;
-                        // BarNumbers is a static counter, so each increment also persists into
-                        // later instances of this control.
                         BarNumbers++;
                     }
                     Wow64RevertWow64FsRedirection(ptr);
@@ -210,6 +208,7 @@ namespace RalriNex
                             IsFastBootAvailable = true;
                             BarNumbers++;
                         }
+                        rootKey.Close();
                     }
                 }
 
@@ -242,6 +241,7 @@ namespace RalriNex
                             IsPower4GearAvailable = true;
                             BarNumbers++;
                         }
+                        rootKey.Close();
                     }
                 }
 
@@ -262,6 +262,7 @@ namespace RalriNex
                     {
                         InitFrontBar = (string)rootKey.GetValue("FrontBar");
                     }
+                    rootKey.Close();
                 }
             }
             catch (Exception e)
@@ -361,6 +362,8 @@ namespace RalriNex
                                                uint ulOptions,
                                                int samDesired,
                                                out IntPtr phkResult);
+        [DllImport("Advapi32.dll", SetLastError = true)]
+        public static extern int RegCloseKey(IntPtr hKey);
 
 
         public bool IsFastBootAvailable
@@ -523,6 +526,7 @@ namespace RalriNex
                         if(rootKey != null)
                         {
                             rootKey.SetValue("FrontBar", bar.SystemPanelBarName);
+                            rootKey.Close();
                         }
                     }
                     catch (Exception e)
@@ -1544,7 +1548,7 @@ namespace RalriNex
 
         /// <summary>
         /// Returns true only if the key opens for query in the 64-bit registry view. The opened
-        /// handle is not closed here.
+        /// handle is closed again.
         /// </summary>
         public static bool OpenRegKey(string keyName, string subKeyName)
         {
@@ -1555,6 +1559,7 @@ namespace RalriNex
             int samDesired = KEY_QUERY_VALUE | KEY_WOW64_64KEY;
             if (RegOpenKeyEx(rootKey, subKeyName, 0, samDesired, out resultKey) == 0)
             {
+                RegCloseKey(resultKey);
                 return true;
             }
             else

@@ -258,9 +258,9 @@ namespace RalriNex
             // the user's own changes.
             if (!IsDragging)
             {
-                int currentindex = 0;
-                // The caller starts at 0. If the WMI read fails, the value stays 0 and the bar
-                // moves to index 0.
+                int currentindex = BrightnessCurrentIndex;
+                // The caller starts at the shown index. If the WMI read fails, the value stays and
+                // the bar does not move.
                 GetBrightnessIndexWMI(ref currentindex);
                 // The layout is only redrawn when the level changed outside this bar.
                 if (currentindex != BrightnessCurrentIndex)

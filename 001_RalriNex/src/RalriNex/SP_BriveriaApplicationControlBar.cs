@@ -195,6 +195,7 @@ namespace RalriNex
 					BriveriaToolImageName.Add((string)k.GetValue("DisplayName"), "Splendid.png");
 					BriveriaToolCount++;
 				}
+				if (k != null) k.Close();
 
 				k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\LifeFrame");
 				if (k != null && k.GetValue("Path") != null && k.GetValue("DisplayName") != null)
@@ -204,6 +205,7 @@ namespace RalriNex
 					BriveriaToolImageName.Add((string)k.GetValue("DisplayName"), "LifeFrame.png");
 					BriveriaToolCount++;
 				}
+				if (k != null) k.Close();
 
 				k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\SmartCore");
 				if (k != null)
@@ -229,6 +231,7 @@ namespace RalriNex
 						BriveriaToolImageName.Add("SmartLogon", "Smart Logon.png");
 						BriveriaToolCount++;
 					}
+					k.Close();
 				}
 			}
 			catch (Exception e)
@@ -349,6 +352,8 @@ namespace RalriNex
 			System.Drawing.Font fontObj = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
 
 			double TextWidth = gObj.MeasureString(BubbleText.Text, fontObj).Width;
+			fontObj.Dispose();
+			gObj.Dispose();
 
 			double BUBBLE_REPEAT_DEL = (TextWidth - BUBBLE_MIDDLE_WIDTH) / 2;
 
@@ -434,9 +439,9 @@ namespace RalriNex
 
 			/*Timer*/
 			ApMoveTimer = new DispatcherTimer();
-			// Integer division: 24 / 24 = 1, so the interval is 1 ms, not a frame period. The
-			// timer starts here but moves nothing until an arrow click attaches TimeTick.
-			ApMoveTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)(24 / FramePerSecond));
+			// One frame period: 1000 / 24 = 41 ms. The timer starts here but moves nothing until
+			// an arrow click attaches TimeTick.
+			ApMoveTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)(1000 / FramePerSecond));
 			ApMoveTimer.Start();
 
 			this.Content = BriveriaAPCanvas;
@@ -524,6 +529,8 @@ namespace RalriNex
 				System.Drawing.Font fontObj = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
 
 				double TextWidth = gObj.MeasureString(BubbleText.Text, fontObj).Width;
+				fontObj.Dispose();
+				gObj.Dispose();
 
 				// Each stretched filler takes half of the text width left over after the fixed
 				// middle piece. For example, a 91 px name gives (91 - 31) / 2 = 30 px per side. A
@@ -596,9 +603,9 @@ namespace RalriNex
 						Proc.StartInfo.FileName = BriveriaToolInformation[ImageSenderPointer].ToolPath.ToString();
 						Proc.Start();
 					}
-					catch (Exception)
+					catch (Exception err)
 					{
-						;
+						MessageBox.Show("Exception on Run BriveriaTool" + err, "ControlDeck");
 					}
 
 					SystemPanel.Window1 Win = (SystemPanel.Window1)Application.Current.MainWindow;

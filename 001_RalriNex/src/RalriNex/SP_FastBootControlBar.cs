@@ -110,6 +110,9 @@ namespace RalriNex
             ref UInt32 lpcbData
         );
 
+        [DllImport("Advapi32.dll")]
+        public static extern UInt32 RegCloseKey(UIntPtr hKey);
+
         /// <summary>
         /// BubbleCanvas exists only when the startup time is available, so it is shown or hidden
         /// only under that check. The title follows focus in every case.
@@ -170,9 +173,7 @@ namespace RalriNex
                         // The handle value is HKEY_LOCAL_MACHINE, the same hive the 32-bit branch
                         // opens through Registry.LocalMachine.
                         rc = RegOpenKeyEx((UIntPtr)(0x80000002), "SOFTWARE\\BRIVERIA\\Fast Boot", 0, ACCESS_KEY, out phkResult);
-                        // If the key cannot be opened, the availability flag is left unchanged
-                        // here, so the time part still runs with CurrentBootTime null, and the
-                        // parse below throws into the catch that shows a message box.
+                        // If the key cannot be opened, there is no startup time to show.
                         if (rc == 0)
                         {
                             // LEN is in bytes and is passed in and out, so it is reset before the
@@ -212,7 +213,10 @@ namespace RalriNex
                             {
                                 IsBootTimeAvailable = false;
                             }
+                            RegCloseKey(phkResult);
                         }
+                        else
+                            IsBootTimeAvailable = false;
                         Wow64RevertWow64FsRedirection(OldValue);
                     }
                     catch (Exception)
@@ -224,7 +228,7 @@ namespace RalriNex
                 {
                     RegistryKey key;
                     // The 32-bit branch reads the same key through the managed API. A missing key
-                    // leaves the availability flag untouched.
+                    // leaves no startup time to show.
                     key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\BRIVERIA\\Fast Boot");
 
                     if (key != null)
@@ -250,7 +254,10 @@ namespace RalriNex
                         {
                             IsBootTimeAvailable = false;
                         }
+                        key.Close();
                     }
+                    else
+                        IsBootTimeAvailable = false;
                 }
             }
             catch (Exception)
@@ -332,6 +339,8 @@ namespace RalriNex
                 System.Drawing.Graphics tempG = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
                 System.Drawing.Font tempFont = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
                 double tempWidth = tempG.MeasureString(BubbleText.Text, tempFont).Width;
+                tempFont.Dispose();
+                tempG.Dispose();
                 // Whatever width the caption needs beyond the fixed middle piece is split between
                 // the two stretched parts. For example, a 91 px caption gives (91 - 31) / 2 = 30
                 // px on each side.

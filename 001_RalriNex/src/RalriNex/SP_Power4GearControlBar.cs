@@ -105,14 +105,16 @@ namespace RalriNex {
         public override void OnUpdate()
         {
             int currMode = 0;
-            GetCurrPowerMode(ref currMode);
-            // A mode of 0 from the DLL would become -1 here and index out of range below.
+            // A failed read leaves the shown mode as it is.
+            if (!GetCurrPowerMode(ref currMode))
+                return;
             currMode--;
             if (currMode != ChosenMode)
             {
-                // Un-highlights the previous button before highlighting the new one, so exactly
-                // one button stays highlighted.
-                this.PreImage.Source = PowerModeBitmapList[2 * ChosenMode];
+                // Un-highlights the previous button, if one is highlighted, before highlighting the
+                // new one, so exactly one button stays highlighted.
+                if (this.PreImage != null)
+                    this.PreImage.Source = PowerModeBitmapList[2 * ChosenMode];
                 PowerModeButtonList[currMode].Source = PowerModeBitmapList[2 * currMode + 1];
                 this.PreImage = PowerModeButtonList[currMode];
                 this.ChosenMode = currMode;
@@ -143,6 +145,7 @@ namespace RalriNex {
                     {
                         this.P4GComunicatorPath = reg.GetValue("InstalledDir").ToString() + @"P4GCommunicator.exe";
                     }
+                    reg.Close();
                 }
             }
             catch (System.Exception e)
@@ -179,8 +182,9 @@ namespace RalriNex {
             #region icon
             #region update image
             try {
-                // ChosenMode is filled in place and decremented below; if the call throws it stays
-                // 0 and becomes -1, leaving no button highlighted and PreImage unset.
+                // ChosenMode is filled in place and decremented below; if the call fails or throws it
+                // stays 0 and becomes -1, leaving no button highlighted, PreImage unset and no mode
+                // in the title.
                 GetCurrPowerMode(ref this.ChosenMode);
             }
             catch(System.SystemException e){
@@ -249,6 +253,8 @@ namespace RalriNex {
             System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
             System.Drawing.Font font = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize , System.Drawing.GraphicsUnit.Pixel);
             double stringSizeX = graphics.MeasureString(BubbleText.Text,font).Width; 
+            font.Dispose();
+            graphics.Dispose();
 
             // The middle piece has a fixed width, so the two stretched repeat pieces share the
             // rest of the text width equally. Example: text 121 wide gives (121 - 31) / 2 = 45 on
@@ -332,7 +338,7 @@ namespace RalriNex {
             this.BarTitleTextBlock.Foreground = System.Windows.Media.Brushes.GhostWhite;
             this.BarTitleTextBlock.FontFamily = new System.Windows.Media.FontFamily("Sougo UI");
             this.BarTitleTextBlock.TextAlignment = System.Windows.TextAlignment.Center;
-            this.BarTitleTextBlock.Text = "Power4Gear" + PowerModeString[ChosenMode];
+            this.BarTitleTextBlock.Text = "Power4Gear" + (ChosenMode < 0 ? "" : PowerModeString[ChosenMode]);
 
             this.BarTitleLabel.Content = this.BarTitleTextBlock;
             
@@ -379,6 +385,8 @@ namespace RalriNex {
                 System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
                 System.Drawing.Font font = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
                 double stringSizeX = graphics.MeasureString(BubbleText.Text, font).Width; 
+                font.Dispose();
+                graphics.Dispose();
 
                 double repeat = (stringSizeX - BUBBLE_MIDDLE_WIDTH) / 2;
 
@@ -462,7 +470,8 @@ namespace RalriNex {
                     {
                         #region HighLightSwitch
                         //turned off previous one
-                        this.PreImage.Source = PowerModeBitmapList[2 * ChosenMode];
+                        if (this.PreImage != null)
+                            this.PreImage.Source = PowerModeBitmapList[2 * ChosenMode];
 
                         myImage.Source = PowerModeBitmapList[2 * pos + 1];
 

@@ -502,9 +502,9 @@ namespace RalriNex
                     if (target < SCROLL_RANGE_LEFT) target = SCROLL_RANGE_LEFT;
                     if (target > SCROLL_RANGE_RIGHT) target = SCROLL_RANGE_RIGHT;
 
-                    // Reverse of the slider mapping: pixel offset over SCROLL_RANGE, times
-                    // VolumeRange.
-                    VolumeCurrent = ((target - SCROLL_RANGE_LEFT) / SCROLL_RANGE) * VolumeRange;
+                    // Reverse of the slider mapping: VolumeMin plus the pixel offset over
+                    // SCROLL_RANGE, times VolumeRange.
+                    VolumeCurrent = VolumeMin + ((target - SCROLL_RANGE_LEFT) / SCROLL_RANGE) * VolumeRange;
                     VolumeDisplayValue = (int)((VolumeCurrent / VolumeRange) * 100 + 0.5);
 
                     if (VolumeDisplayValue >= 100)
@@ -555,7 +555,7 @@ namespace RalriNex
             if (buttonLeft < SCROLL_RANGE_LEFT) buttonLeft = SCROLL_RANGE_LEFT;
             if (buttonLeft > SCROLL_RANGE_RIGHT) buttonLeft = SCROLL_RANGE_RIGHT;
 
-            VolumeCurrent = ((buttonLeft - SCROLL_RANGE_LEFT) / SCROLL_RANGE) * VolumeRange;
+            VolumeCurrent = VolumeMin + ((buttonLeft - SCROLL_RANGE_LEFT) / SCROLL_RANGE) * VolumeRange;
             VolumeDisplayValue = (int)((VolumeCurrent / VolumeRange) * 100 + 0.5);
             if (VolumeDisplayValue >= 100)
             {
@@ -671,7 +671,7 @@ namespace RalriNex
 
                     Canvas.SetLeft(ButtonImage, target);
 
-                    VolumeCurrent = ((target - SCROLL_RANGE_LEFT) / SCROLL_RANGE) * VolumeRange;
+                    VolumeCurrent = VolumeMin + ((target - SCROLL_RANGE_LEFT) / SCROLL_RANGE) * VolumeRange;
                     VolumeDisplayValue = (int)((VolumeCurrent / VolumeRange) * 100 + 0.5);
                     if (VolumeDisplayValue >= 100)
                     {

@@ -63,7 +63,7 @@ namespace SystemPanel
             public int mouseData;
             public int dwFlags;
             public int time;
-            public int dwExtraInfo;
+            public IntPtr dwExtraInfo;
         }
 
         public struct POINT
@@ -86,8 +86,9 @@ namespace SystemPanel
             // machine-wide. The handle is kept open for the process lifetime and never closed
             // here.
             mutex = CreateMutex(IntPtr.Zero, false, "Global\\ControlDeckMainWindowMutex");
-            // Read right after CreateMutex so no other call can overwrite the error code first.
-            int lastError = GetLastError();
+            // CreateMutex is declared with SetLastError, so the runtime keeps its error code for
+            // Marshal.GetLastWin32Error; a direct GetLastError call could see a later code.
+            int lastError = Marshal.GetLastWin32Error();
 
             // A name collision reports ERROR_ALREADY_EXISTS; a mutex created by another user or
             // session can report access denied; a zero handle means creation failed. All three are
@@ -169,9 +170,11 @@ namespace SystemPanel
                     }
                     threadId = GetWindowThreadProcessId((IntPtr)foreground, out processId);
                     // Attaching this thread's input to the foreground window's thread lets
-                    // SetForegroundWindow succeed from a process that is not currently active.
+                    // SetForegroundWindow succeed from a process that is not currently active;
+                    // the two input queues are detached again right after.
                     AttachThreadInput(threadId, GetCurrentThreadId(), true);
                     SetForegroundWindow(window.Hwnd.Handle);
+                    AttachThreadInput(threadId, GetCurrentThreadId(), false);
                 }
             }
             else
@@ -186,8 +189,9 @@ namespace SystemPanel
         }
 
         /// <summary>
-        /// Sends a move, left down and left up at the current position, then puts the cursor back
-        /// where it was. The cbSize passed is the size of one INPUT as declared here.
+        /// Sends a move, left down and left up at the screen's top-left corner (absolute 0,0), then
+        /// puts the cursor back where it was. The cbSize passed is the size of one INPUT as
+        /// declared here.
         /// </summary>
         private static void SimulateMouseEvent()
         {

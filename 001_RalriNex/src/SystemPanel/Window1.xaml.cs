@@ -429,8 +429,12 @@ namespace SystemPanel
             Application.Current.Properties["IgnoreDeactive"] = true;
             if (!isFadeOutCompleted)
             {
-                FadeOutStoryboard.Begin();
-                ralriNex.FadeOutAnimation(FADEOUT_TIME);
+                // A close request during a running fade-out only waits for it to finish.
+                if (FadeOutStoryboard.GetCurrentState() != ClockState.Active)
+                {
+                    FadeOutStoryboard.Begin();
+                    ralriNex.FadeOutAnimation(FADEOUT_TIME);
+                }
                 e.Cancel = true;
             }
         }
@@ -743,7 +747,7 @@ namespace SystemPanel
             public int mouseData;
             public int dwFlags;
             public int time;
-            public int dwExtraInfo;
+            public IntPtr dwExtraInfo;
         };
 
         [StructLayout(LayoutKind.Sequential)]
