@@ -37,8 +37,6 @@ namespace SystemPanel
         private static extern bool AttachThreadInput(int idAttach, int idAttachTo, bool fAttach);
         [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
         private static extern int GetWindowThreadProcessId(IntPtr hwnd, out int id);
-        [DllImport("kernel32.dll", EntryPoint = "GetLastError", CharSet = CharSet.Unicode)]
-        private static extern int GetLastError();
         [DllImport("User32.dll", EntryPoint = "mouse_event", CharSet = CharSet.Unicode)]
         private static extern void mouse_event(uint flags, int x, int y, uint data, UIntPtr extraInfo);
         [DllImport("User32.dll", EntryPoint = "SendInput", SetLastError = true)]
