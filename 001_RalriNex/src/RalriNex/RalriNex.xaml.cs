@@ -317,7 +317,7 @@ namespace RalriNex
                 // leaves the insertion order in place.
                 if (BarNames.ContainsKey(InitFrontBar) == true)
                 {
-                    double FrontBarIndex = BarIndex[BarNames[InitFrontBar]] - 0;
+                    double FrontBarIndex = BarIndex[BarNames[InitFrontBar]];
                     foreach (SystemPanelBar bar in BarList)
                     {
                         if (BarIndex[bar] >= FrontBarIndex)
@@ -1328,7 +1328,7 @@ namespace RalriNex
                         // Adding 0.5 before truncating rounds to the nearest slot, for positive
                         // values.
                         int actualIndex = (int)(tempIndex + 0.5);
-                        BarIndex[bar] = (double)actualIndex;
+                        BarIndex[bar] = actualIndex;
                         if (actualIndex == 0)
                         {
                             bar.Opacity = 1.0;

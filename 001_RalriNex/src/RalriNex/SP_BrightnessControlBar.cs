@@ -119,7 +119,7 @@ namespace RalriNex
             // One hop covers one brightness step, so the track is split into BrightnessLevels - 1
             // equal gaps. With 11 levels, each hop is SCROLL_RANGE / 10. This must run after
             // GetBrightnessRange, which sets BrightnessLevels.
-            SCROLL_HOP_LENGTH = SCROLL_RANGE / ((double)(BrightnessLevels - 1));
+            SCROLL_HOP_LENGTH = SCROLL_RANGE / (BrightnessLevels - 1);
             BrightnessCanvas = new System.Windows.Controls.Canvas();
             BrightnessCanvas.Width = BAR_WIDTH;
             BrightnessCanvas.Height = BAR_HEIGHT;
@@ -296,10 +296,9 @@ namespace RalriNex
                     // are ignored.
                     if (pt.Y >= SCROLL_TRACK_TOP && pt.Y <= SCROLL_TRACK_BOTTOM && pt.X >= SCROLL_TRACK_LEFT && pt.X <= SCROLL_TARCK_RIGHT)
                     {
-                        double btn_new_left = Canvas.GetLeft(SlideButton);
                         // Places the knob so its centre lands on the click point. It is then
                         // clamped to the scroll range.
-                        btn_new_left = pt.X - SLIDE_BUTTON_WIDTH / 2.0;
+                        double btn_new_left = pt.X - SLIDE_BUTTON_WIDTH / 2.0;
                         if (btn_new_left < SCROLL_RANGE_LEFT)
                             btn_new_left = SCROLL_RANGE_LEFT;
                         if (btn_new_left > SCROLL_RANGE_RIGHT)
@@ -310,7 +309,7 @@ namespace RalriNex
                         // inside BrightnessLevel.
                         int index = (int)((btn_new_left - SCROLL_RANGE_LEFT) / SCROLL_RANGE * (BrightnessLevels - 1));
 
-                        BrightnessCurrentIndex = (int)((btn_new_left - SCROLL_RANGE_LEFT) / SCROLL_RANGE * (BrightnessLevels - 1));
+                        BrightnessCurrentIndex = index;
                         BubbleText.Text = BrightnessCurrentIndex.ToString();
                         if (BrightnessCurrentIndex >= 10)
                         {
@@ -370,7 +369,7 @@ namespace RalriNex
                     Canvas.SetLeft(btn, btn_new_left);
                     int index = (int)((btn_new_left - SCROLL_RANGE_LEFT) / SCROLL_RANGE * (BrightnessLevels - 1));
                      
-                    BrightnessCurrentIndex = (int)((btn_new_left - SCROLL_RANGE_LEFT) / SCROLL_RANGE * (BrightnessLevels-1));
+                    BrightnessCurrentIndex = index;
                     BubbleText.Text = BrightnessCurrentIndex.ToString();
                     if (BrightnessCurrentIndex >= 10)
                     {
@@ -431,7 +430,7 @@ namespace RalriNex
                 btn_new_left = SCROLL_RANGE_RIGHT;
             int index = (int)((btn_new_left - SCROLL_RANGE_LEFT) / SCROLL_RANGE * (BrightnessLevels - 1));
 
-            BrightnessCurrentIndex = (int)((btn_new_left - SCROLL_RANGE_LEFT) / SCROLL_RANGE * (BrightnessLevels - 1));
+            BrightnessCurrentIndex = index;
             BubbleText.Text = BrightnessCurrentIndex.ToString();
             if (BrightnessCurrentIndex >= 10)
             {

@@ -281,12 +281,11 @@ namespace RalriNex
 			for (int i = 0; i < BriveriaToolCount; i++)
 			{
 				
-				imgPath = IMAGE_PATH + BRIVERIA_TOOL_ICON;
 				ToolImage = new Image();
 
 				// The icon file is looked up by the registry display name, so the name stored in
 				// BriveriaToolArray must match the key added during detection.
-				imgPath = imgPath = IMAGE_PATH + BriveriaToolImageName[BriveriaToolArray[i].ToolName];
+				imgPath = IMAGE_PATH + BriveriaToolImageName[BriveriaToolArray[i].ToolName];
 
 				try
 				{
@@ -296,7 +295,7 @@ namespace RalriNex
 				catch (Exception e)
 				{
 					MessageBox.Show(e.ToString(), "Fail to initial the BriveriaTool Icon");
-					imgPath = IMAGE_PATH + "briveria_tool.png";
+					imgPath = IMAGE_PATH + BRIVERIA_TOOL_ICON;
 
 					ToolImage.Source = new BitmapImage(new Uri(imgPath, UriKind.Relative));
 				}
@@ -441,7 +440,7 @@ namespace RalriNex
 			ApMoveTimer = new DispatcherTimer();
 			// One frame period: 1000 / 24 = 41 ms. The timer starts here but moves nothing until
 			// an arrow click attaches TimeTick.
-			ApMoveTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)(1000 / FramePerSecond));
+			ApMoveTimer.Interval = new TimeSpan(0, 0, 0, 0, 1000 / FramePerSecond);
 			ApMoveTimer.Start();
 
 			this.Content = BriveriaAPCanvas;
@@ -600,7 +599,7 @@ namespace RalriNex
 					try
 					{
 						Process Proc = new Process();
-						Proc.StartInfo.FileName = BriveriaToolInformation[ImageSenderPointer].ToolPath.ToString();
+						Proc.StartInfo.FileName = BriveriaToolInformation[ImageSenderPointer].ToolPath;
 						Proc.Start();
 					}
 					catch (Exception err)

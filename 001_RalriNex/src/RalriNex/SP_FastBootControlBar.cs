@@ -178,8 +178,8 @@ namespace RalriNex
                         {
                             // LEN is in bytes and is passed in and out, so it is reset before the
                             // second query.
-                            UInt32 LEN = (UInt32)(1024);
-                            StringBuilder Name = new StringBuilder((Int32)(1024));
+                            UInt32 LEN = 1024;
+                            StringBuilder Name = new StringBuilder(1024);
                             UInt32 i = 0;
                             rc = RegQueryValueEx(phkResult, "Path", 0, ref i, Name, ref LEN);
 
@@ -187,8 +187,8 @@ namespace RalriNex
                                 FastBootPath = Name.ToString();
 
                             // Read "Last BootTime"
-                            LEN = (UInt32)(1024);
-                            Name = new StringBuilder((Int32)(1024));
+                            LEN = 1024;
+                            Name = new StringBuilder(1024);
                             i = 0;
                             rc = RegQueryValueEx(phkResult, "CurrentBootTime", 0, ref i, Name, ref LEN);
                             if (rc == 0)
@@ -200,7 +200,7 @@ namespace RalriNex
                                 if (index < 0)
                                     CurrentBootTime = bootTimeValue;
                                 else
-                                    CurrentBootTime = bootTimeValue.Substring(0, bootTimeValue.IndexOf('.'));
+                                    CurrentBootTime = bootTimeValue.Substring(0, index);
                                 // Zero, and anything over 3599 seconds, is treated as unavailable,
                                 // so the minute stays at 59 or less and fits in two digits. Text
                                 // that is not a number makes double.Parse throw into the catch.
@@ -244,7 +244,7 @@ namespace RalriNex
                             if (index < 0)
                                 CurrentBootTime = bootTimeValue;
                             else
-                                CurrentBootTime = bootTimeValue.Substring(0, bootTimeValue.IndexOf('.'));
+                                CurrentBootTime = bootTimeValue.Substring(0, index);
                             if (string.IsNullOrEmpty(CurrentBootTime) || (double.Parse(CurrentBootTime).Equals(0) || double.Parse(CurrentBootTime) > 3599))
                             {
                                 IsBootTimeAvailable = false;

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows;
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Win32;
@@ -504,8 +503,7 @@ namespace RalriNex {
                 SetPowerMode(i,P4GComunicatorPath);
                 System.Threading.Thread.Sleep(500);
                 int currMode = 0;
-                bool b_return = true ;
-                b_return = GetCurrPowerMode(ref currMode);
+                bool b_return = GetCurrPowerMode(ref currMode);
                 if (!b_return)
                     Writefile("Power4GearControl GetCurrPowerMode return false");
                 if (currMode != i)

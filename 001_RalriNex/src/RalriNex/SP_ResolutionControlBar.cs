@@ -844,7 +844,6 @@ namespace RalriNex
 
                 int curWidth = 0;
                 int curHeight = 0;
-                temp = true;
 
                 temp = GetCurrentResolution(ref curWidth, ref curHeight);
                 if (temp != true)

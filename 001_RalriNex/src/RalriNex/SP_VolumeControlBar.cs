@@ -480,7 +480,6 @@ namespace RalriNex
         {
             if (BarFocus && IsDragging == false)
             {
-                Canvas GetCanvas = sender as Canvas;
                 Point currentPoint = e.GetPosition(VolumeCanvas);
 
                 // Only clicks inside the track's hit rectangle count. That rectangle is narrower
@@ -495,7 +494,6 @@ namespace RalriNex
                         IsMute = false;
                     }
 
-                    double buttonLeftHere = Canvas.GetLeft(SlideButton);
                     // Centres the button on the click point, then clamps it so it never leaves the
                     // travel range.
                     double target = currentPoint.X - SLIDE_BUTTON_WIDTH / 2;
@@ -884,8 +882,7 @@ namespace RalriNex
                 RalriNex.SP_VolumeControlBar.SetVolumeValue(value);
                 // Gives the device time to apply the value before it is read back.
                 System.Threading.Thread.Sleep(100);
-                int mic = 0;
-                mic = RalriNex.SP_VolumeControlBar.GetVolumeCurrent();
+                int mic = RalriNex.SP_VolumeControlBar.GetVolumeCurrent();
                 if (mic != value) {
                     string logMsg = String.Format("VolumeControl SetVolume wrong {0} != {1}", value, mic);
                     Writefile(logMsg);

@@ -209,7 +209,7 @@ namespace SystemPanel
             inputs[2].mi.dwFlags = MOUSEEVENTF_LEFTUP;
             inputs[2].mi.dx = 0;
             inputs[2].mi.dy = 0;
-            SendInput(3, inputs, Marshal.SizeOf((object)inputs[0]));
+            SendInput(3, inputs, Marshal.SizeOf(inputs[0]));
 
             SetCursorPos(cursor.x, cursor.y);
         }

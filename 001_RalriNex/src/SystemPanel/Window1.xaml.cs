@@ -101,9 +101,7 @@ namespace SystemPanel
 
             MUIString muiString = new MUIString("ControlDeck.ini", rtn);
 
-            // GetString is called on its result, so a null return throws here before the empty
-            // check is reached.
-            String title_bright = muiString.GetString("TITLE_BRIGHTNESS").ToString();
+            String title_bright = muiString.GetString("TITLE_BRIGHTNESS");
             if (title_bright == "" || title_bright == null || title_bright == String.Empty)
                 muiString = new MUIString("ControlDeck.ini", 1033);
 
@@ -212,7 +210,6 @@ namespace SystemPanel
                     try
                     {
                         Window1.UnRegisterPowerChangeMessage(PowerRegisterHandle);
-                        IntPtr hWnd = Hwnd.Handle;
                         Window1.WTSUnRegisterSessionNotification(Hwnd.Handle);
                     }
                     catch (Exception except)
@@ -257,7 +254,6 @@ namespace SystemPanel
                 try
                 {
                     Window1.UnRegisterPowerChangeMessage(PowerRegisterHandle);
-                    IntPtr hWnd = Hwnd.Handle;
                     Window1.WTSUnRegisterSessionNotification(Hwnd.Handle);
                 }
                 catch (Exception except)
@@ -636,7 +632,6 @@ namespace SystemPanel
                 try
                 {
                     Window1.UnRegisterPowerChangeMessage(PowerRegisterHandle);
-                    IntPtr hWnd = Hwnd.Handle;
                     Window1.WTSUnRegisterSessionNotification(Hwnd.Handle);
                 }
                 catch (Exception except)
@@ -670,7 +665,6 @@ namespace SystemPanel
                     try
                     {
                         Window1.UnRegisterPowerChangeMessage(PowerRegisterHandle);
-                        IntPtr hWnd = Hwnd.Handle;
                         Window1.WTSUnRegisterSessionNotification(Hwnd.Handle);
                     }
                     catch (Exception except)
@@ -718,7 +712,6 @@ namespace SystemPanel
             try
             {
                 Window1.UnRegisterPowerChangeMessage(PowerRegisterHandle);
-                IntPtr hWnd = Hwnd.Handle;
                 Window1.WTSUnRegisterSessionNotification(Hwnd.Handle);
             }
             catch (Exception except)
@@ -905,7 +898,6 @@ namespace SystemPanel
                     this.WindowState = WindowState.Maximized;
                     this.Visibility = Visibility.Visible;
 
-                    IntPtr hWnd = Hwnd.Handle;
                     SetForegroundWindow(Hwnd.Handle);
 
 
@@ -923,7 +915,7 @@ namespace SystemPanel
                 case WM_SYSCOMMAND:
 
                     POINT lpPoint;
-                    bool ret = GetCursorPos(out lpPoint);
+                    GetCursorPos(out lpPoint);
 
                     INPUT[] inp = new INPUT[3];
                     inp[0].type = 0;
@@ -952,7 +944,6 @@ namespace SystemPanel
                     if (!IsRunByService)
                     {
                         Activate();
-                        IntPtr hWnd1 = Hwnd.Handle;
                         SetForegroundWindow(Hwnd.Handle);
 
                         this.IsEnabled = true;
