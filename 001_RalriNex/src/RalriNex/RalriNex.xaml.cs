@@ -348,7 +348,7 @@ namespace RalriNex
             FadeInAnimation(FADE_IN_TIME);
         }
 
-        public static bool isTestRuning = false;
+        public static bool isTestRunning = false;
         public static bool isStopping = false;
 
         [DllImport("Kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
@@ -427,7 +427,7 @@ namespace RalriNex
         /// offset from a fixed origin. If a storyboard is running, the drag is refused and
         /// CanBeDrag is cleared.
         /// </summary>
-        public double MouseYPositon
+        public double MouseYPosition
         {
             set
             {
@@ -1250,7 +1250,7 @@ namespace RalriNex
                 
                 MainAnimation.Stop();
                 bool direction = false;
-                // Applies the same above-the-back wrap as the MouseYPositon setter, so press and
+                // Applies the same above-the-back wrap as the MouseYPosition setter, so press and
                 // pointer are measured in one space.
                 if (yPosition - SystemParameters.PrimaryScreenHeight / 2 + OUT_CANVAS_HEIGHT / 2 < ANIMATION_YBEGIN + ANIMATION_YUNIT / 4)
                 {
@@ -1574,17 +1574,17 @@ namespace RalriNex
         /// </summary>
         public void TestDll()
         {
-            if (!isTestRuning)
+            if (!isTestRunning)
             {
                 Thread testThread = new Thread(new ParameterizedThreadStart(Test));
                 testThread.Start(this);
-                isTestRuning = true;
+                isTestRunning = true;
             }
         }
 
         public void StopTest()
         {
-            if (isTestRuning)
+            if (isTestRunning)
             {
                 isStopping = true;
             }
@@ -1600,7 +1600,7 @@ namespace RalriNex
                     if (isStopping)
                     {
                         isStopping = false;
-                        isTestRuning = false;
+                        isTestRunning = false;
                         return;
                     }
                     bar.OnTestDll();

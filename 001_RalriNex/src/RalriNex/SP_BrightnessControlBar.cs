@@ -29,7 +29,7 @@ namespace RalriNex
         static private readonly double SCROLL_TRACK_TOP = 100.0;
         static private readonly double SCROLL_TRACK_BOTTOM = 115.0;
         static private readonly double SCROLL_TRACK_LEFT = 230.0;
-        static private readonly double SCROLL_TARCK_RIGHT = 730.0;
+        static private readonly double SCROLL_TRACK_RIGHT = 730.0;
         static private double SCROLL_HOP_LENGTH = SCROLL_RANGE / 15.0;
         //bubble
         static private readonly double BUBBLE_WIDTH = 70.0;
@@ -107,7 +107,7 @@ namespace RalriNex
         private double HopDirection = 0.0;
         private double MousePositionWhenHop = 0.0;
         private int HopTarget = 0;
-        private bool IsHopingInTrack = false;
+        private bool IsHoppingInTrack = false;
     #endregion
 
         #region main procedure
@@ -294,7 +294,7 @@ namespace RalriNex
                     Point pt = e.GetPosition(BrightnessCanvas);
                     // Only clicks inside the track rectangle count. Clicks elsewhere on the bar
                     // are ignored.
-                    if (pt.Y >= SCROLL_TRACK_TOP && pt.Y <= SCROLL_TRACK_BOTTOM && pt.X >= SCROLL_TRACK_LEFT && pt.X <= SCROLL_TARCK_RIGHT)
+                    if (pt.Y >= SCROLL_TRACK_TOP && pt.Y <= SCROLL_TRACK_BOTTOM && pt.X >= SCROLL_TRACK_LEFT && pt.X <= SCROLL_TRACK_RIGHT)
                     {
                         // Places the knob so its centre lands on the click point. It is then
                         // clamped to the scroll range.

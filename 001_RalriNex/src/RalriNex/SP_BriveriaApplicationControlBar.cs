@@ -55,7 +55,7 @@ namespace RalriNex
 		private static readonly double RIGHTARROW_X = 742;
 		private static readonly double ARROW_Y = 105;
 
-		private static readonly double UINT_IMAGE = 120;
+		private static readonly double UNIT_IMAGE = 120;
 
 		private static readonly double DELTA_X = 240;
 
@@ -101,7 +101,7 @@ namespace RalriNex
 
 		private Dictionary<string, string> BriveriaToolImageName;
 
-		private Dictionary<Image, double> BriveriaToolPositon;
+		private Dictionary<Image, double> BriveriaToolPosition;
 
 		private Dictionary<Image, BriveriaTool> BriveriaToolInformation;
 
@@ -160,7 +160,7 @@ namespace RalriNex
 		public SP_BriveriaApplicationControlBar()
 		{
 			BriveriaToolImage = new List<Image>();
-			BriveriaToolPositon = new Dictionary<Image, double>();
+			BriveriaToolPosition = new Dictionary<Image, double>();
 			BriveriaToolInformation = new Dictionary<Image, BriveriaTool>();
 			BriveriaToolNameList = new List<string>();
 			BriveriaToolPathList = new List<string>();
@@ -248,12 +248,12 @@ namespace RalriNex
 
 				for (int counter = 0; counter < BriveriaToolCount; counter++)
 				{
-					BriveriaTool var = new BriveriaTool();
+					BriveriaTool tool = new BriveriaTool();
 
-					var.ToolName = BriveriaToolNameList[counter];
-					var.ToolPath = BriveriaToolPathList[counter];
+					tool.ToolName = BriveriaToolNameList[counter];
+					tool.ToolPath = BriveriaToolPathList[counter];
 
-					BriveriaToolArray[counter] = var;
+					BriveriaToolArray[counter] = tool;
 				}
 			}
 			catch (Exception e)
@@ -307,7 +307,7 @@ namespace RalriNex
 
 				// Slots are 120 px apart starting at 240: 240, 360, 480, 600. A fifth icon at 720
 				// would end at 820, past RIGHT_RANGE, so it starts hidden.
-				double x = i * UINT_IMAGE + DELTA_X;
+				double x = i * UNIT_IMAGE + DELTA_X;
 				if (x < LEFT_RANGE || x + ICON_WIDTH > RIGHT_RANGE)
 				{
 					ToolImage.Visibility = Visibility.Hidden;
@@ -324,7 +324,7 @@ namespace RalriNex
 
 				BriveriaAPCanvas.Children.Add(ToolImage);
 
-				BriveriaToolPositon.Add(ToolImage, x);
+				BriveriaToolPosition.Add(ToolImage, x);
 				BriveriaToolImage.Add(ToolImage);
 				BriveriaToolInformation.Add(ToolImage, BriveriaToolArray[i]);
 			}
@@ -559,7 +559,7 @@ namespace RalriNex
 				// Centres the middle (pointer) piece over the icon. For example, with the icon at
 				// x = 240 and a 30 px filler, the bubble starts at 240 + 50 - 15.5 - 30 - 14 =
 				// 230.5.
-				Canvas.SetLeft(BubbleCanvas, BriveriaToolPositon[ImageSenderPointer] + ICON_WIDTH / 2 - BUBBLE_MIDDLE_WIDTH / 2 - BUBBLE_REPEAT_WIDTH * BUBBLE_REPEAT_DEL - BUBBLE_LEFT_WIDTH);
+				Canvas.SetLeft(BubbleCanvas, BriveriaToolPosition[ImageSenderPointer] + ICON_WIDTH / 2 - BUBBLE_MIDDLE_WIDTH / 2 - BUBBLE_REPEAT_WIDTH * BUBBLE_REPEAT_DEL - BUBBLE_LEFT_WIDTH);
 
 				BubbleCanvas.Visibility = System.Windows.Visibility.Visible;
 			}
@@ -589,9 +589,9 @@ namespace RalriNex
 					// Hit testing is turned off on the icons and the window before starting the
 					// process, so further clicks cannot launch a second tool while the launcher
 					// closes.
-					foreach (Image var in BriveriaToolImage)
+					foreach (Image image in BriveriaToolImage)
 					{
-						var.IsHitTestVisible = false;
+						image.IsHitTestVisible = false;
 					}
 					Application.Current.MainWindow.IsHitTestVisible = false;
 					Application.Current.Properties["IgnoreDeactive"] = true;
@@ -625,14 +625,14 @@ namespace RalriNex
 			{
 				if (AnimationCounter == 0)
 				{
-					Polygon var_Polygon = sender as Polygon;
+					Polygon arrow = sender as Polygon;
 
 
 
 					// FirstImage counts from 1. Left is allowed while it is above 1, right while
 					// it is below BriveriaToolCount - 2. With three or fewer tools, right never
 					// moves.
-					if (var_Polygon == LeftArrow && FirstImage > 1)
+					if (arrow == LeftArrow && FirstImage > 1)
 					{
 						IsLeft = true;
 
@@ -640,7 +640,7 @@ namespace RalriNex
 						FirstImage--;
 
 					}
-					else if (var_Polygon == RightArrow && FirstImage < BriveriaToolCount - 2)
+					else if (arrow == RightArrow && FirstImage < BriveriaToolCount - 2)
 					{
 						IsLeft = false;
 
@@ -655,16 +655,16 @@ namespace RalriNex
 					// counter reaches 0. Removing with a new delegate works because delegates to
 					// the same method on the same instance compare equal.
 					ApMoveTimer.Tick += new EventHandler(TimeTick);
-					var_Polygon.Fill = System.Windows.Media.Brushes.SkyBlue;
+					arrow.Fill = System.Windows.Media.Brushes.SkyBlue;
 
-					PreArrow = var_Polygon;
+					PreArrow = arrow;
 				}
 			}
 		}
 
 		/// <summary>
 		/// Each tick moves every icon ANIMATION_STEP px. ANIMATION_TIME ticks give 20 * 6 = 120 px,
-		/// exactly one UINT_IMAGE slot, so icons land on the same grid they started on.
+		/// exactly one UNIT_IMAGE slot, so icons land on the same grid they started on.
 		/// </summary>
 		private void TimeTick(object sender, System.EventArgs e)
 		{
@@ -677,14 +677,14 @@ namespace RalriNex
 				{
 					for (i = 0; i < BriveriaToolCount; i++)
 					{
-						BriveriaToolPositon[BriveriaToolImage[i]] += ANIMATION_STEP;
+						BriveriaToolPosition[BriveriaToolImage[i]] += ANIMATION_STEP;
 
-						Canvas.SetLeft(BriveriaToolImage[i], BriveriaToolPositon[BriveriaToolImage[i]]);
+						Canvas.SetLeft(BriveriaToolImage[i], BriveriaToolPosition[BriveriaToolImage[i]]);
 
 						// An icon is shown only while it lies entirely inside
 						// LEFT_RANGE..RIGHT_RANGE. The left edge must be at least 220 and the
 						// right edge at most 740.
-						if (BriveriaToolPositon[BriveriaToolImage[i]] < LEFT_RANGE || BriveriaToolPositon[BriveriaToolImage[i]] > RIGHT_RANGE - ICON_WIDTH)
+						if (BriveriaToolPosition[BriveriaToolImage[i]] < LEFT_RANGE || BriveriaToolPosition[BriveriaToolImage[i]] > RIGHT_RANGE - ICON_WIDTH)
 						{
 							BriveriaToolImage[i].Visibility = Visibility.Hidden;
 						}
@@ -698,11 +698,11 @@ namespace RalriNex
 				{
 					for (i = 0; i < BriveriaToolCount; i++)
 					{
-						BriveriaToolPositon[BriveriaToolImage[i]] -= ANIMATION_STEP;
+						BriveriaToolPosition[BriveriaToolImage[i]] -= ANIMATION_STEP;
 
-						Canvas.SetLeft(BriveriaToolImage[i], BriveriaToolPositon[BriveriaToolImage[i]]);
+						Canvas.SetLeft(BriveriaToolImage[i], BriveriaToolPosition[BriveriaToolImage[i]]);
 
-						if (BriveriaToolPositon[BriveriaToolImage[i]] < LEFT_RANGE || BriveriaToolPositon[BriveriaToolImage[i]] > RIGHT_RANGE - ICON_WIDTH)
+						if (BriveriaToolPosition[BriveriaToolImage[i]] < LEFT_RANGE || BriveriaToolPosition[BriveriaToolImage[i]] > RIGHT_RANGE - ICON_WIDTH)
 						{
 							BriveriaToolImage[i].Visibility = Visibility.Collapsed;
 						}

@@ -502,7 +502,7 @@ namespace RalriNex
             number[2] = (int)second / 10;
             number[3] = (int)second % 10;
 
-            double LeftMargine = TEXT_X;
+            double LeftMargin = TEXT_X;
             int NumberIndex = 0;
             for (int i = 0; i < 5; i++)
             {
@@ -520,7 +520,7 @@ namespace RalriNex
 
                     // The minute digits sit left of TEXT_X, with a further 5 px nudge. With
                     // TEXT_UNIT 45, the labels start at 260, 305, 350 for the colon, 395 and 440.
-                    Canvas.SetLeft(Labeltext, LeftMargine + ((i - 2) * TEXT_UNIT) - 5);
+                    Canvas.SetLeft(Labeltext, LeftMargin + ((i - 2) * TEXT_UNIT) - 5);
                     Canvas.SetTop(Labeltext, TEXT_Y);
                 }
                 else
@@ -529,7 +529,7 @@ namespace RalriNex
                     {
                         text.Text = ":";
 
-                        Canvas.SetLeft(Labeltext, LeftMargine + ((i - 2) * TEXT_UNIT));
+                        Canvas.SetLeft(Labeltext, LeftMargin + ((i - 2) * TEXT_UNIT));
                         // The colon is raised 5 px above the digits.
                         Canvas.SetTop(Labeltext, TEXT_Y - 5);
                     }
@@ -538,19 +538,19 @@ namespace RalriNex
                         text.Text = number[NumberIndex].ToString();
                         NumberIndex++;
 
-                        Canvas.SetLeft(Labeltext, LeftMargine + ((i - 2) * TEXT_UNIT));
+                        Canvas.SetLeft(Labeltext, LeftMargin + ((i - 2) * TEXT_UNIT));
                         Canvas.SetTop(Labeltext, TEXT_Y);
                     }
                 }
 
                 // Skew
-                SkewTransform MyRO = new SkewTransform();
+                SkewTransform TextSkew = new SkewTransform();
                 // The skew grows outward from the colon: -16, -8, 0, 8 and 16 degrees.
-                MyRO.AngleX = (i - 2) * 8;
-                MyRO.AngleY = 0;
-                MyRO.CenterX = LeftMargine;
-                MyRO.CenterY = TEXT_Y;
-                text.RenderTransform = MyRO;
+                TextSkew.AngleX = (i - 2) * 8;
+                TextSkew.AngleY = 0;
+                TextSkew.CenterX = LeftMargin;
+                TextSkew.CenterY = TEXT_Y;
+                text.RenderTransform = TextSkew;
 
                 Labeltext.Content = text;
                 FastBootCanvas.Children.Add(Labeltext);

@@ -19,7 +19,7 @@ namespace RalriNex {
         /// </summary>
         private enum Power4GearMode
         {
-            HighPeformance = 1,
+            HighPerformance = 1,
             Entertainment = 2,
             QuietOffice = 3,
             BatterySaving = 4
@@ -60,7 +60,7 @@ namespace RalriNex {
         /// Indexed by the 0-based mode; order must match Power4GearMode and ImageNames.
         /// </summary>
         private static string[] PowerModeString = new string[4]{" (High Performance)"," (Entertainment Mode)"," (Quiet Office)"," (Battery Saving)"};
-        private static string[] PowerModeStringfForBubble = new string[4] { "High Performance", "Entertainment Mode", "Quiet Office", "Battery Saving" }; 
+        private static string[] PowerModeStringForBubble = new string[4] { "High Performance", "Entertainment Mode", "Quiet Office", "Battery Saving" }; 
 
         private Canvas P4GCanvas;
         private Canvas BubbleCanvas;
@@ -75,12 +75,12 @@ namespace RalriNex {
         private List<Image> PowerModeButtonList = new List<Image>();
         private List<BitmapImage> PowerModeBitmapList = new List<BitmapImage>();
         private bool IsClickOnPowerMode = false;
-        private string P4GComunicatorPath = null;
+        private string P4GCommunicatorPath = null;
 
         [DllImport("P4GControl.dll")]
         public static extern bool GetCurrPowerMode(ref int currentMode);
         [DllImport("P4GControl.dll", CharSet = CharSet.Unicode)]
-        public static extern bool SetPowerMode(int currentMode,[MarshalAs(UnmanagedType.LPWStr)]string p4gComunicatorPath);
+        public static extern bool SetPowerMode(int currentMode,[MarshalAs(UnmanagedType.LPWStr)]string p4gCommunicatorPath);
         [DllImport("P4GControl.dll")]
         public static extern void P4GControlInit();
         [DllImport("P4GControl.dll")]
@@ -142,7 +142,7 @@ namespace RalriNex {
                 {
                     if (reg.GetValue("InstalledDir") != null)
                     {
-                        this.P4GComunicatorPath = reg.GetValue("InstalledDir").ToString() + @"P4GCommunicator.exe";
+                        this.P4GCommunicatorPath = reg.GetValue("InstalledDir").ToString() + @"P4GCommunicator.exe";
                     }
                     reg.Close();
                 }
@@ -300,7 +300,7 @@ namespace RalriNex {
             BubbleRight.Source = new BitmapImage(new Uri(imageName, UriKind.Relative));
             BubbleCanvas.Children.Add(BubbleRight);
             #endregion
-            #region SetSTownPostion
+            #region SetBubblePosition
             Canvas.SetLeft(BubbleLeft, 0);
             Canvas.SetTop(BubbleLeft, 0);
 
@@ -379,7 +379,7 @@ namespace RalriNex {
                 #region SetBubblePosition
                
                 
-                BubbleText.Text = PowerModeStringfForBubble[pos];
+                BubbleText.Text = PowerModeStringForBubble[pos];
                 
                 System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
                 System.Drawing.Font font = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
@@ -458,7 +458,7 @@ namespace RalriNex {
                     // Set around the call so whatever reads this flag can skip its deactivation
                     // handling while the external tool may take focus.
                     Application.Current.Properties["IgnoreDeactive"] = true;
-                    bool bSetPower4Gear = SetPowerMode(pos,P4GComunicatorPath);
+                    bool bSetPower4Gear = SetPowerMode(pos,P4GCommunicatorPath);
                     Application.Current.Properties["IgnoreDeactive"] = false;
                     /*To my HighLight function to work well, I must substract 1 to pos, which is 0-based*/
                     pos-- ;
@@ -500,7 +500,7 @@ namespace RalriNex {
             int i = 1 ;
             
             for(;i < 5; i++){
-                SetPowerMode(i,P4GComunicatorPath);
+                SetPowerMode(i,P4GCommunicatorPath);
                 System.Threading.Thread.Sleep(500);
                 int currMode = 0;
                 bool b_return = GetCurrPowerMode(ref currMode);

@@ -29,7 +29,7 @@ namespace RalriNex
         static readonly double SCROLL_TRACK_TOP = 95;
         static readonly double SCROLL_TRACK_BOTTOM = 110;
         static readonly double SCROLL_TRACK_LEFT = 230;
-        static readonly double SCROLL_TARCK_RIGHT = 730;
+        static readonly double SCROLL_TRACK_RIGHT = 730;
         static readonly double BUBBLE_WIDTH = 186;
         static readonly double BUBBLE_HEIGHT = 53;
         static readonly double SLIDE_LEFT_WIDTH = 240;
@@ -116,7 +116,7 @@ namespace RalriNex
         /// flag of drag mouse on the button
         /// </summary>
         bool IsDragging = false;
-        bool IsHopingInTrack = false;
+        bool IsHoppingInTrack = false;
 
         /// <summary>
         /// when you click, you started here, ButtonStart should be the leftup corner of Button
@@ -146,8 +146,8 @@ namespace RalriNex
         /// </summary>
         int CurrentPos;
         
-        private bool IsOriginalLandscap = true;
-        private bool IsCurrentLandscap = true;
+        private bool IsOriginalLandscape = true;
+        private bool IsCurrentLandscape = true;
 
         DispatcherTimer HopTimer;
         bool MoveLeft = false;
@@ -208,13 +208,13 @@ namespace RalriNex
             // both when looking up the list and when showing or setting a mode.
             if( CurrentResolutionWidth <= CurrentResolutionHeight)
             {
-                IsOriginalLandscap = false;
-                IsCurrentLandscap = false;
+                IsOriginalLandscape = false;
+                IsCurrentLandscape = false;
             }
             else
             {
-                IsOriginalLandscap = true;
-                IsCurrentLandscap = true;
+                IsOriginalLandscape = true;
+                IsCurrentLandscape = true;
             }
 
             // Hop length and step size are both the distance between two neighbouring slots, so
@@ -338,7 +338,7 @@ namespace RalriNex
             BubbleText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             // The bubble shows the stored mode swapped when the screen has rotated away from its
             // start-up orientation, so the text matches the actual screen.
-            if (IsCurrentLandscap == IsOriginalLandscap)
+            if (IsCurrentLandscape == IsOriginalLandscape)
             {
                 BubbleText.Text = ResolutionArray[CurrentPos].Width.ToString() + " x " + ResolutionArray[CurrentPos].Height.ToString();
             }
@@ -415,11 +415,11 @@ namespace RalriNex
 
             if (tempWidth > tempHeight)
             {
-                IsCurrentLandscap = true;
+                IsCurrentLandscape = true;
             }
             else
             {
-                IsCurrentLandscap = false;
+                IsCurrentLandscape = false;
             }
 
             // The knob and bubble are only moved when the mode changed outside this control.
@@ -428,7 +428,7 @@ namespace RalriNex
             {
                 this.CurrentResolutionWidth = tempWidth;
                 this.CurrentResolutionHeight = tempHeight;
-                if (IsCurrentLandscap == IsOriginalLandscap)
+                if (IsCurrentLandscape == IsOriginalLandscape)
                 {
                     // The lookup uses the list's own orientation. A rotated screen is swapped back
                     // before it is searched.
@@ -446,7 +446,7 @@ namespace RalriNex
                 this.SlideRepeat.Width = SlideButtonPosX - SCROLL_RANGE_LEFT;
 
                 Canvas.SetLeft(this.SlideButton, this.SlideButtonPosX);
-                if (IsCurrentLandscap == IsOriginalLandscap)
+                if (IsCurrentLandscape == IsOriginalLandscape)
                 {
                     BubbleText.Text = ResolutionArray[CurrentPos].Width.ToString() + " x " + ResolutionArray[CurrentPos].Height.ToString();
                 }
@@ -477,9 +477,9 @@ namespace RalriNex
             {
                 Point tempPt = e.GetPosition(ResolutionCanvas);
                 if (tempPt.Y >= SCROLL_TRACK_TOP && tempPt.Y <= SCROLL_TRACK_BOTTOM
-                    && (tempPt.X>=SCROLL_TRACK_LEFT &&tempPt.X<=SCROLL_TARCK_RIGHT))
+                    && (tempPt.X>=SCROLL_TRACK_LEFT &&tempPt.X<=SCROLL_TRACK_RIGHT))
                 {
-                    IsHopingInTrack = true;
+                    IsHoppingInTrack = true;
 
                     double buttonSlotNo = Canvas.GetLeft(SlideButton);
                     int diff = 0;
@@ -513,7 +513,7 @@ namespace RalriNex
                         buttonSlotNo = SCROLL_RANGE_RIGHT;
                         CurrentPos = ResolutionNum - 1;
                     }
-                    if (IsCurrentLandscap == IsOriginalLandscap)
+                    if (IsCurrentLandscape == IsOriginalLandscape)
                     {
                         BubbleText.Text = ResolutionArray[CurrentPos].Width.ToString() + " x " + ResolutionArray[CurrentPos].Height.ToString();
                     }
@@ -538,14 +538,14 @@ namespace RalriNex
         {
             if (BarFocus && !IsDragging)
             {
-                if (IsHopingInTrack)
+                if (IsHoppingInTrack)
                 {
                     bool result = false;
                     // The IgnoreDeactive property is raised only for the duration of the native
                     // SetResolution call and then cleared, after which focus goes back to the main
                     // window.
                     Application.Current.Properties["IgnoreDeactive"] = true;
-                    if (IsCurrentLandscap == IsOriginalLandscap)
+                    if (IsCurrentLandscape == IsOriginalLandscape)
                     {
                         result = SetResolution(ResolutionArray[CurrentPos].Width, ResolutionArray[CurrentPos].Height);
                     }
@@ -562,7 +562,7 @@ namespace RalriNex
                     {
                         int curWidth = 0, curHeight = 0;
                         GetCurrentResolution(ref curWidth, ref curHeight);
-                        if (IsCurrentLandscap == IsOriginalLandscap)
+                        if (IsCurrentLandscape == IsOriginalLandscape)
                         {
                             this.ResolutionIndex = InResolutionList(ref ResolutionList, curWidth, curHeight);
                         }
@@ -573,7 +573,7 @@ namespace RalriNex
                         this.CurrentPos = ResolutionIndex - 1;
 
                         this.SlideButtonPosX = SCROLL_RANGE_LEFT + (double)(ResolutionIndex - 1) / (double)(ResolutionNum - 1) * SCROLL_RANGE;
-                        if (IsCurrentLandscap == IsOriginalLandscap)
+                        if (IsCurrentLandscape == IsOriginalLandscape)
                         {
                             BubbleText.Text = ResolutionArray[CurrentPos].Width.ToString() + " x " + ResolutionArray[CurrentPos].Height.ToString();
                         }
@@ -591,7 +591,7 @@ namespace RalriNex
             }
             // These are reset even when focus or drag state skipped the work above, so a stale hop
             // flag or capture cannot carry over.
-            IsHopingInTrack = false;
+            IsHoppingInTrack = false;
             this.ResolutionCanvas.ReleaseMouseCapture();
         }
 
@@ -625,7 +625,7 @@ namespace RalriNex
                 buttonSlotNo = SCROLL_RANGE_RIGHT;
                 CurrentPos = ResolutionNum - 1;
             }
-            if (IsCurrentLandscap == IsOriginalLandscap)
+            if (IsCurrentLandscape == IsOriginalLandscape)
             {
                 BubbleText.Text = ResolutionArray[CurrentPos].Width.ToString() + " x " + ResolutionArray[CurrentPos].Height.ToString();
             }
@@ -713,7 +713,7 @@ namespace RalriNex
                     }
 
                     //change button position accordingly
-                    if (IsCurrentLandscap == IsOriginalLandscap)
+                    if (IsCurrentLandscape == IsOriginalLandscape)
                     {
                         BubbleText.Text = ResolutionArray[CurrentPos].Width.ToString() + " x " + ResolutionArray[CurrentPos].Height.ToString();
                     }
@@ -770,7 +770,7 @@ namespace RalriNex
                     
                     bool result = false;
                     Application.Current.Properties["IgnoreDeactive"] = true;
-                    if (IsCurrentLandscap == IsOriginalLandscap)
+                    if (IsCurrentLandscape == IsOriginalLandscape)
                     {
                         result = SetResolution(ResolutionArray[CurrentPos].Width, ResolutionArray[CurrentPos].Height);
                     }
@@ -784,7 +784,7 @@ namespace RalriNex
                     {
                         int curWidth = 0, curHeight = 0;
                         GetCurrentResolution(ref curWidth, ref curHeight);
-                        if (IsCurrentLandscap == IsOriginalLandscap)
+                        if (IsCurrentLandscape == IsOriginalLandscape)
                         {
                             this.ResolutionIndex = InResolutionList(ref ResolutionList, curWidth, curHeight);
                         }
@@ -795,7 +795,7 @@ namespace RalriNex
                         this.CurrentPos = ResolutionIndex - 1;
 
                         this.SlideButtonPosX = SCROLL_RANGE_LEFT + (double)(ResolutionIndex - 1) / (double)(ResolutionNum - 1) * SCROLL_RANGE;
-                        if (IsCurrentLandscap == IsOriginalLandscap)
+                        if (IsCurrentLandscape == IsOriginalLandscape)
                         {
                             BubbleText.Text = ResolutionArray[CurrentPos].Width.ToString() + " x " + ResolutionArray[CurrentPos].Height.ToString();
                         }

@@ -36,7 +36,7 @@ namespace RalriNex
         public static extern bool IsVolumeControlAvailable();
 
         [DllImport("Volume.dll")]
-        public static extern void RegisterVolumeChangNotify(OnMicVolumeChange callback, int target);
+        public static extern void RegisterVolumeChangNotify(OnVolumeChange callback, int target);
 
         [DllImport("Volume.dll")]
         public static extern void SetVolumeMute(bool isMute);
@@ -180,8 +180,8 @@ namespace RalriNex
 
         #region
 
-        public delegate void OnMicVolumeChange(int currentVolume, int userValue);
-        private OnMicVolumeChange VolumeChangeCallback;
+        public delegate void OnVolumeChange(int currentVolume, int userValue);
+        private OnVolumeChange VolumeChangeCallback;
 
         public delegate void UpdateVolumeBar();
         private UpdateVolumeBar UpdateVolumeBarCallback;
@@ -208,7 +208,7 @@ namespace RalriNex
 
         private int HopTarget = 0;
 
-        private bool IsHopingInTrack = false;
+        private bool IsHoppingInTrack = false;
 
         /// <summary>
         /// Init must run first: it queries the volume range and builds every element that a change
@@ -221,7 +221,7 @@ namespace RalriNex
             // The delegate is kept in a field so it stays reachable while native code holds the
             // callback; a delegate created only for the call could be collected while native code
             // still calls it.
-            VolumeChangeCallback = new OnMicVolumeChange(OnVolumeChangeMethod);
+            VolumeChangeCallback = new OnVolumeChange(OnVolumeChangeMethod);
 
             try
             {
@@ -485,9 +485,9 @@ namespace RalriNex
                 // Only clicks inside the track's hit rectangle count. That rectangle is narrower
                 // than the button's travel range.
                 if (currentPoint.Y >= SCROLL_TRACK_TOP && currentPoint.Y <= SCROLL_TRACK_BOTTOM
-                    && currentPoint.X >= SCROLL_TRACK_LEFT && currentPoint.X <= SCROLL_TARCK_RIGHT)
+                    && currentPoint.X >= SCROLL_TRACK_LEFT && currentPoint.X <= SCROLL_TRACK_RIGHT)
                 {
-                    IsHopingInTrack = true;
+                    IsHoppingInTrack = true;
 
                     if (IsMute)
                     {
@@ -537,7 +537,7 @@ namespace RalriNex
                     SetVolumeValue((int)VolumeCurrent);
                     PlaySound("volume.wav", 0, (SND_FILENAME | SND_ASYNC));
 
-                    IsHopingInTrack = false;
+                    IsHoppingInTrack = false;
                 }
             }
         }
@@ -766,7 +766,7 @@ namespace RalriNex
 
         private static readonly double SCROLL_TRACK_LEFT = 330;
 
-        private static readonly double SCROLL_TARCK_RIGHT = 730;
+        private static readonly double SCROLL_TRACK_RIGHT = 730;
 
         /// <summary>
         /// One timer step covers a tenth of the travel, so a full sweep takes ten ticks.
@@ -882,25 +882,25 @@ namespace RalriNex
                 RalriNex.SP_VolumeControlBar.SetVolumeValue(value);
                 // Gives the device time to apply the value before it is read back.
                 System.Threading.Thread.Sleep(100);
-                int mic = RalriNex.SP_VolumeControlBar.GetVolumeCurrent();
-                if (mic != value) {
-                    string logMsg = String.Format("VolumeControl SetVolume wrong {0} != {1}", value, mic);
+                int current = RalriNex.SP_VolumeControlBar.GetVolumeCurrent();
+                if (current != value) {
+                    string logMsg = String.Format("VolumeControl SetVolume wrong {0} != {1}", value, current);
                     Writefile(logMsg);
                     Error_num++;
                 }
             }
             RalriNex.SP_VolumeControlBar.SetVolumeMute(true);
             System.Threading.Thread.Sleep(100);
-            bool micMute = false;
-            RalriNex.SP_VolumeControlBar.GetVolumeMuteState(ref micMute);
-            if (micMute == false) {
+            bool muteState = false;
+            RalriNex.SP_VolumeControlBar.GetVolumeMuteState(ref muteState);
+            if (muteState == false) {
                 Writefile("VolumeControl SetMute wrong");
                 Error_num++;
             }
             RalriNex.SP_VolumeControlBar.SetVolumeMute(false);
             System.Threading.Thread.Sleep(100);
-            RalriNex.SP_VolumeControlBar.GetVolumeMuteState(ref micMute);
-            if (micMute != false) {
+            RalriNex.SP_VolumeControlBar.GetVolumeMuteState(ref muteState);
+            if (muteState != false) {
                 Writefile("VolumeControl SetMute wrong");
                 Error_num++;
             }

@@ -70,7 +70,7 @@ namespace SystemPanel
             public int y;
         }
 
-        private delegate void ReseteFocusDelegate(Window1 win);
+        private delegate void ResetFocusDelegate(Window1 win);
 
         public App()
         {

@@ -97,9 +97,9 @@ namespace SystemPanel
 
             // Captions come from the INI section for the user's UI language. If TITLE_BRIGHTNESS
             // is empty there, all captions are reloaded from language 1033 instead.
-            UInt32 rtn = GetUserDefaultUILanguage();
+            UInt32 languageId = GetUserDefaultUILanguage();
 
-            MUIString muiString = new MUIString("ControlDeck.ini", rtn);
+            MUIString muiString = new MUIString("ControlDeck.ini", languageId);
 
             String title_bright = muiString.GetString("TITLE_BRIGHTNESS");
             if (title_bright == "" || title_bright == null || title_bright == String.Empty)
@@ -485,7 +485,7 @@ namespace SystemPanel
             {
                 // The press Y position is the starting point that later calls to PutBarOnPosition
                 // measure the drag against.
-                ralriNex.MouseYPositon = e.GetPosition(canvas).Y;
+                ralriNex.MouseYPosition = e.GetPosition(canvas).Y;
                 if (DragCursor == null)
                 {
                     canvas.Cursor = System.Windows.Input.Cursors.Hand;

@@ -16,7 +16,7 @@ namespace DesktopManager.Agent
         private const uint DEVICE_ON = 0x00000001;
         private const uint DEVICE_OFF = 0x00000000;
 
-        private const uint DEVICD_ID_WIRELESSLAN = 0x00010011;
+        private const uint DEVICE_ID_WIRELESSLAN = 0x00010011;
         private const uint DEVICE_ID_BLUETOOTH   = 0x00010013;
 
         private bool bWmiInit = false;
@@ -176,7 +176,7 @@ namespace DesktopManager.Agent
         /************************************************************************/
         public void SetWifiStatus(bool bOn)
         {
-            SetDeviceStatus(DEVICD_ID_WIRELESSLAN, bOn);
+            SetDeviceStatus(DEVICE_ID_WIRELESSLAN, bOn);
         }
 
         /************************************************************************/
@@ -208,7 +208,7 @@ namespace DesktopManager.Agent
         public bool GetWifiStatus()
         {
             bool bOn;
-            if (GetDeviceStatus(DEVICD_ID_WIRELESSLAN, out bOn))
+            if (GetDeviceStatus(DEVICE_ID_WIRELESSLAN, out bOn))
             {
                 return bOn;
             }
