@@ -209,7 +209,7 @@ namespace RalriNex
             BubbleLabel = new Label();
             BubbleText.FontSize = 20;
             BubbleText.Foreground = Brushes.GhostWhite;
-            BubbleText.FontFamily = new FontFamily("Sougo UI");
+            BubbleText.FontFamily = new FontFamily("Segoe UI");
             BubbleText.TextAlignment = TextAlignment.Center;
             BubbleText.Text = BrightnessCurrentIndex.ToString();
             BubbleLabel.Content = BubbleText;
@@ -235,7 +235,7 @@ namespace RalriNex
             BarTitleLabel = new Label();
             BarTitleTextBlock.FontSize = 30;
             BarTitleTextBlock.Foreground = Brushes.GhostWhite;
-            BarTitleTextBlock.FontFamily = new FontFamily("Sougo UI");
+            BarTitleTextBlock.FontFamily = new FontFamily("Segoe UI");
             BarTitleTextBlock.TextAlignment = TextAlignment.Center;
             BarTitleTextBlock.Text = Application.Current.Properties["TITLE_BRIGHTNESS"].ToString();
             BarTitleLabel.Content = BarTitleTextBlock;

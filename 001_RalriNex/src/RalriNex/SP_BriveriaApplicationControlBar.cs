@@ -338,7 +338,7 @@ namespace RalriNex
 
 			BubbleText.FontSize = 20;
 			BubbleText.Foreground = Brushes.GhostWhite;
-			BubbleText.FontFamily = new FontFamily("Sougo UI");
+			BubbleText.FontFamily = new FontFamily("Segoe UI");
 			BubbleText.TextAlignment = TextAlignment.Center;
 
 			BubbleText.Text = "BriveriaApp";
@@ -348,7 +348,7 @@ namespace RalriNex
 			// Measures the text with GDI+ at the same pixel size as the WPF TextBlock, to size the
 			// stretched bubble fillers around it.
 			System.Drawing.Graphics gObj = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
-			System.Drawing.Font fontObj = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
+			System.Drawing.Font fontObj = new System.Drawing.Font("Segoe UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
 
 			double TextWidth = gObj.MeasureString(BubbleText.Text, fontObj).Width;
 			fontObj.Dispose();
@@ -424,7 +424,7 @@ namespace RalriNex
 
 			BarTitleTextBlock.FontSize = 30;
 			BarTitleTextBlock.Foreground = Brushes.GhostWhite;
-			BarTitleTextBlock.FontFamily = new FontFamily("Sougo UI");
+			BarTitleTextBlock.FontFamily = new FontFamily("Segoe UI");
 			BarTitleTextBlock.TextAlignment = TextAlignment.Center;
 
 			BarTitleTextBlock.Text = (String)Application.Current.Properties["TITLE_ASUSAPPLICATION"];
@@ -525,7 +525,7 @@ namespace RalriNex
 				BubbleText.Text = BriveriaToolInformation[ImageSenderPointer].ToolName;
 
 				System.Drawing.Graphics gObj = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
-				System.Drawing.Font fontObj = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
+				System.Drawing.Font fontObj = new System.Drawing.Font("Segoe UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
 
 				double TextWidth = gObj.MeasureString(BubbleText.Text, fontObj).Width;
 				fontObj.Dispose();

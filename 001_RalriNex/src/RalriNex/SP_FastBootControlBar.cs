@@ -327,7 +327,7 @@ namespace RalriNex
                 BubbleLabel = new Label();
                 BubbleText.FontSize = 20;
                 BubbleText.Foreground = Brushes.GhostWhite;
-                BubbleText.FontFamily = new FontFamily("Sougo UI");
+                BubbleText.FontFamily = new FontFamily("Segoe UI");
                 BubbleText.TextAlignment = TextAlignment.Center;
                 // The "BUBBLE_CURRENTBOOTTIME" application property must exist, or ToString throws
                 // and the constructor fails here.
@@ -337,7 +337,7 @@ namespace RalriNex
                 // The caption is measured with System.Drawing at the same pixel size, so the
                 // stretchable bubble parts can be sized before WPF layout runs.
                 System.Drawing.Graphics tempG = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
-                System.Drawing.Font tempFont = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
+                System.Drawing.Font tempFont = new System.Drawing.Font("Segoe UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
                 double tempWidth = tempG.MeasureString(BubbleText.Text, tempFont).Width;
                 tempFont.Dispose();
                 tempG.Dispose();
@@ -416,7 +416,7 @@ namespace RalriNex
             BarTitleLabel = new Label();
             BarTitleTextBlock.FontSize = 30;
             BarTitleTextBlock.Foreground = Brushes.GhostWhite;
-            BarTitleTextBlock.FontFamily = new FontFamily("Sougo UI");
+            BarTitleTextBlock.FontFamily = new FontFamily("Segoe UI");
             BarTitleTextBlock.TextAlignment = TextAlignment.Center;
             BarTitleTextBlock.Text = "Fast Boot";
             BarTitleLabel.Content = BarTitleTextBlock;
@@ -510,7 +510,7 @@ namespace RalriNex
                 Label Labeltext = new Label();
                 text.FontSize = 40;
                 text.Foreground = Brushes.GhostWhite;
-                text.FontFamily = new FontFamily("Sougo UI");
+                text.FontFamily = new FontFamily("Segoe UI");
                 text.TextAlignment = TextAlignment.Center;
 
                 if (i < 2)

@@ -243,14 +243,14 @@ namespace RalriNex {
 
             BubbleText.FontSize = 20;
             BubbleText.Foreground = System.Windows.Media.Brushes.GhostWhite;
-            BubbleText.FontFamily = new System.Windows.Media.FontFamily("Sougo UI");
+            BubbleText.FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
             BubbleText.TextAlignment = System.Windows.TextAlignment.Center;
             BubbleText.Text = "PowerMode";
            
             BubbleLabel.Content = BubbleText;
 
             System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
-            System.Drawing.Font font = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize , System.Drawing.GraphicsUnit.Pixel);
+            System.Drawing.Font font = new System.Drawing.Font("Segoe UI", (float)BubbleText.FontSize , System.Drawing.GraphicsUnit.Pixel);
             double stringSizeX = graphics.MeasureString(BubbleText.Text,font).Width; 
             font.Dispose();
             graphics.Dispose();
@@ -335,7 +335,7 @@ namespace RalriNex {
             this.BarTitleLabel = new Label();
             this.BarTitleTextBlock.FontSize = 30;
             this.BarTitleTextBlock.Foreground = System.Windows.Media.Brushes.GhostWhite;
-            this.BarTitleTextBlock.FontFamily = new System.Windows.Media.FontFamily("Sougo UI");
+            this.BarTitleTextBlock.FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
             this.BarTitleTextBlock.TextAlignment = System.Windows.TextAlignment.Center;
             this.BarTitleTextBlock.Text = "Power4Gear" + (ChosenMode < 0 ? "" : PowerModeString[ChosenMode]);
 
@@ -382,7 +382,7 @@ namespace RalriNex {
                 BubbleText.Text = PowerModeStringForBubble[pos];
                 
                 System.Drawing.Graphics graphics = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
-                System.Drawing.Font font = new System.Drawing.Font("Sougo UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
+                System.Drawing.Font font = new System.Drawing.Font("Segoe UI", (float)BubbleText.FontSize, System.Drawing.GraphicsUnit.Pixel);
                 double stringSizeX = graphics.MeasureString(BubbleText.Text, font).Width; 
                 font.Dispose();
                 graphics.Dispose();

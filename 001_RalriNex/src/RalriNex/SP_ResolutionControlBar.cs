@@ -332,7 +332,7 @@ namespace RalriNex
 
             BubbleText.FontSize = 20;
             BubbleText.Foreground = System.Windows.Media.Brushes.GhostWhite;
-            BubbleText.FontFamily = new System.Windows.Media.FontFamily("Sougo UI");
+            BubbleText.FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
             BubbleText.TextAlignment = System.Windows.TextAlignment.Center; 
 
             BubbleText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
@@ -366,7 +366,7 @@ namespace RalriNex
 
             BarTitleTextBlock.FontSize = 30;
             BarTitleTextBlock.Foreground = System.Windows.Media.Brushes.GhostWhite;
-            BarTitleTextBlock.FontFamily = new System.Windows.Media.FontFamily("Sougo UI");
+            BarTitleTextBlock.FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
             BarTitleTextBlock.TextAlignment = System.Windows.TextAlignment.Center;
             BarTitleTextBlock.Text = Application.Current.Properties["TITLE_RESOLUTION"].ToString();
             BarTitleLabel.Content = BarTitleTextBlock;

@@ -395,7 +395,7 @@ namespace RalriNex
             BubbleLabel = new Label();
             BubbleText.FontSize = 20;
             BubbleText.Foreground = Brushes.GhostWhite;
-            BubbleText.FontFamily = new System.Windows.Media.FontFamily("Sougo UI");
+            BubbleText.FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
             BubbleText.TextAlignment = TextAlignment.Center;
 
             VolumeDisplayValue = (int)((VolumeCurrent / VolumeRange) * 100 + 0.5);
@@ -437,7 +437,7 @@ namespace RalriNex
             BarTitleLabel = new Label();
             BarTitleTextBlock.FontSize = 30;
             BarTitleTextBlock.Foreground = Brushes.GhostWhite;
-            BarTitleTextBlock.FontFamily = new System.Windows.Media.FontFamily("Sougo UI");
+            BarTitleTextBlock.FontFamily = new System.Windows.Media.FontFamily("Segoe UI");
             BarTitleTextBlock.TextAlignment = TextAlignment.Center;
 
             // Requires the application to have stored TITLE_VOLUME in
