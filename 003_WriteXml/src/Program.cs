@@ -97,8 +97,9 @@ namespace WriteXml
                 return;
             }
 
-            // The quoted form is both what gets written and what line 161 compares against. An
-            // existing entry only counts as a duplicate if it was stored with the same quotes.
+            // The quoted form is both what gets written and what the Link loop below compares
+            // against. An existing entry only counts as a duplicate if it was stored with the same
+            // quotes.
             szLink = string.Format("\"{0}\"", szLink);
             try
             {

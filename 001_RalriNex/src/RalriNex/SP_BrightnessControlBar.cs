@@ -184,7 +184,7 @@ namespace RalriNex
             // the bar follows the knob.
             SlideRepeat.Width = SlideButtonPosX - SCROLL_RANGE_LEFT;
             Canvas.SetLeft(SlideButton, SlideButtonPosX);
-            Canvas.SetTop(SlideButton, 100.0 - SLIDE_BUTTON_HEIGHT / 2.0 + 6);
+            Canvas.SetTop(SlideButton, SCROLL_TRACK_TOP - SLIDE_BUTTON_HEIGHT / 2.0 + 6);
             if (IsBrightnessAvailable)
             {
                 SlideButton.MouseEnter += SlideButton_MouseEnter;
@@ -228,7 +228,7 @@ namespace RalriNex
             // Centres the bubble over the knob by moving it left by half the width difference
             // between the two.
             Canvas.SetLeft(BubbleCanvas, SlideButtonPosX - (BUBBLE_WIDTH - SLIDE_BUTTON_WIDTH) / 2.0);
-            Canvas.SetTop(BubbleCanvas, 100.0 - SLIDE_BUTTON_HEIGHT / 2.0- BUBBLE_HEIGHT+15);
+            Canvas.SetTop(BubbleCanvas, SCROLL_TRACK_TOP - SLIDE_BUTTON_HEIGHT / 2.0- BUBBLE_HEIGHT+15);
 
             //title
             BarTitleTextBlock = new TextBlock();

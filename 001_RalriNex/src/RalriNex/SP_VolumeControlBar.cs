@@ -367,9 +367,9 @@ namespace RalriNex
             SlideRepeat.Width = SlideButtonPosX - SCROLL_RANGE_LEFT;
 
             Canvas.SetLeft(SlideButton, SlideButtonPosX);
-            // Vertical placement is tied to the track line at y 100. The bubble at line 386 uses
-            // the same reference, so move both together.
-            Canvas.SetTop(SlideButton, 100 - SLIDE_BUTTON_HEIGHT / 2 + 6);
+            // Vertical placement is tied to the track line, SCROLL_TRACK_TOP. The bubble below uses
+            // the same reference.
+            Canvas.SetTop(SlideButton, SCROLL_TRACK_TOP - SLIDE_BUTTON_HEIGHT / 2 + 6);
 
             SlideButton.MouseEnter += SlideButton_MouseEnter;
             SlideButton.MouseLeave += SlideButton_MouseLeave;
@@ -431,7 +431,7 @@ namespace RalriNex
 
             VolumeCanvas.Children.Add(BubbleCanvas);
             Canvas.SetLeft(BubbleCanvas, SlideButtonPosX - (BUBBLE_WIDTH - SLIDE_BUTTON_WIDTH) / 2);
-            Canvas.SetTop(BubbleCanvas, 100 - SLIDE_BUTTON_HEIGHT / 2 - BUBBLE_HEIGHT + 15);
+            Canvas.SetTop(BubbleCanvas, SCROLL_TRACK_TOP - SLIDE_BUTTON_HEIGHT / 2 - BUBBLE_HEIGHT + 15);
 
             BarTitleTextBlock = new TextBlock();
             BarTitleLabel = new Label();
