@@ -40,8 +40,7 @@ namespace WriteXml
             String szWindowsDir = Environment.SystemDirectory;
             String szXmlPath = szWindowsDir.Substring(0, 3) + @"Windows\Panther\unattend.xml";
 
-            String szPreloadPath = null;
-            szPreloadPath = szWindowsDir.Substring(0, 3) + @"preload";
+            String szPreloadPath = szWindowsDir.Substring(0, 3) + @"preload";
 
             DirectoryInfo PreloadInfo = new DirectoryInfo(szPreloadPath);
 

@@ -492,7 +492,6 @@ namespace RalriNex
                  {
                      // Only the first monitor returned by WMI is read, because of the break below.
                      BrightnessLevels = (UInt32)(mo.GetPropertyValue("levels"));
-                     BrightnessLevel = new byte[BrightnessLevels];
                      BrightnessLevel = (byte[])(mo.GetPropertyValue("level"));
                      BrightnessValueAndIndex = new Dictionary<byte, int>();
                      // Dictionary.Add throws on a duplicate value. The catch then marks brightness

@@ -79,11 +79,10 @@ namespace SystemPanel
         [STAThread]
         public static void Main()
         {
-            IntPtr mutex = IntPtr.Zero;
             // The Global prefix makes the name visible across sessions, so only one copy runs
             // machine-wide. The handle is kept open for the process lifetime and never closed
             // here.
-            mutex = CreateMutex(IntPtr.Zero, false, "Global\\ControlDeckMainWindowMutex");
+            IntPtr mutex = CreateMutex(IntPtr.Zero, false, "Global\\ControlDeckMainWindowMutex");
             // CreateMutex is declared with SetLastError, so the runtime keeps its error code for
             // Marshal.GetLastWin32Error; a direct GetLastError call could see a later code.
             int lastError = Marshal.GetLastWin32Error();
